@@ -37,7 +37,7 @@ namespace TaoBao
             [MarshalAs(UnmanagedType.LPStr)]string mix_secret,
             [MarshalAs(UnmanagedType.LPStr)]string code,
             Callback auth_callback,
-            object pContext);
+            [MarshalAs(UnmanagedType.IUnknown)]object pContext);
 
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace TaoBao
             [MarshalAs(UnmanagedType.LPStr)]string redirect_uri,
             [MarshalAs(UnmanagedType.LPStr)]string code,
             Callback refresh_callback,
-            object pContext);
+            [MarshalAs(UnmanagedType.IUnknown)]object pContext);
 
         /// <summary>
         /// 请求
@@ -88,7 +88,7 @@ namespace TaoBao
             [MarshalAs(UnmanagedType.LPStr)]string code,
             [MarshalAs(UnmanagedType.LPStr)]string content_type,
             Callback top_callback,
-            object pContext);
+            [MarshalAs(UnmanagedType.IUnknown)]object pContext);
 
         /// <summary>
         /// Must stay Cdecl to match the convention the library uses when it invokes the callback.
@@ -96,7 +96,7 @@ namespace TaoBao
         /// TaoBaoApi passes null for pContext.
         /// </summary>
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        public delegate void Callback(int ret, IntPtr pData, int iDataLen, object pContext);
+        public delegate void Callback(int ret, IntPtr pData, int iDataLen, [MarshalAs(UnmanagedType.IUnknown)]object pContext);
         #endregion
     }
 }

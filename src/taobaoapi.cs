@@ -440,9 +440,9 @@ namespace TaoBao
             byte[] byStr = System.Text.Encoding.UTF8.GetBytes(str);
             for (int i = 0; i < byStr.Length; i++)
             {
-                // Every byte is escaped, letters included, in lowercase hex. "A" (0x41) gives
-                // "%41", and a three-byte UTF-8 character gives three escapes.
-                sb.Append(@"%" + Convert.ToString(byStr[i], 16));
+                // Every byte is escaped, letters included, as two lowercase hex digits. "A" (0x41)
+                // gives "%41", "\t" gives "%09", and a three-byte UTF-8 character gives three escapes.
+                sb.Append(@"%" + byStr[i].ToString("x2"));
             }
 
             return (sb.ToString());
@@ -778,14 +778,14 @@ namespace TaoBao
             for (int i = 0; i < addr.Length; i++)
             {
                 int offset = IntPtr.Size * i;
-                byte[] newBytes = Encoding.UTF8.GetBytes(value[i]);
-                // Marshal.SizeOf on a byte is 1, so size equals the UTF-8 byte count. An empty
-                // string throws here because newBytes[0] does not exist.
+                byte[] newBytes = Encoding.UTF8.GetBytes(value[i] + "\0");
+                // Marshal.SizeOf on a byte is 1, so size equals the UTF-8 byte count with the
+                // terminating zero, which an empty string has too.
                 int size = Marshal.SizeOf(newBytes[0]) * newBytes.Length;
                 IntPtr ptr = Marshal.AllocHGlobal(size);
 
-                // Copies the raw UTF-8 bytes with no terminating zero, so a reader needs each
-                // length from elsewhere.
+                // Copies the UTF-8 bytes with their terminating zero, so a reader finds where
+                // each string ends.
                 Marshal.Copy(newBytes, 0, ptr, newBytes.Length);
                 Marshal.WriteIntPtr(intPtr, offset, ptr);
             }
