@@ -515,7 +515,7 @@ namespace TaoBao
             string ac = access_token;
 
             string[] p = { "method", "fields", "num_iid"};
-            string[] pv = { "taobao.item.get ", "num_iid,title,type,num,price,property_alias,sku,outer_id", num_iid }; 
+            string[] pv = { "taobao.item.get", "num_iid,title,type,num,price,property_alias,sku,outer_id", num_iid }; 
             IDictionary<string, string> dict = PrepareParams(appKey, appSercert, ac, p, pv);
             string[] ps = new string[dict.Count];  //parms names
             string[] pvs = new string[dict.Count];  //parms values

@@ -13,6 +13,7 @@ it and keeps each change in memory while it runs; the file itself is never writt
 import hashlib
 import secrets
 import sys
+import time
 import xml.etree.ElementTree as ET
 from http.server import BaseHTTPRequestHandler, HTTPServer
 from urllib.parse import parse_qsl, urlencode
@@ -67,22 +68,27 @@ def fields_of(params):
     return [f.strip() for f in params['fields'].split(',')]
 
 
-def find(kind, key, value):
-    for record in STORE.findall(kind):
+def find(kind, key, value, parent=STORE):
+    for record in parent.findall(kind):
         if record.get(key) == value:
             return record
     raise TopError(15, 'Remote service error', 'isv.%s-not-exist' % kind, 'no %s with %s %s' % (kind, key, value))
 
 
+def page(response, kind, records, params):
+    """Answers the page of records that page_size and page_no ask for, with total_results."""
+    size, number = int(params.get('page_size') or 40), int(params.get('page_no') or 1)
+    root = ET.Element(response)
+    ET.SubElement(root, 'total_results').text = str(len(records))
+    box = ET.SubElement(root, kind + 's')
+    for record in records[(number - 1) * size:number * size]:
+        render(box, kind, record, fields_of(params))
+    return root
+
+
 def trades_sold_get(params):
     trades = [t for t in STORE.findall('trade') if params.get('status', t.get('status')) == t.get('status')]
-    size, page = int(params.get('page_size') or 40), int(params.get('page_no') or 1)
-    root = ET.Element('trades_sold_get_response')
-    ET.SubElement(root, 'total_results').text = str(len(trades))
-    box = ET.SubElement(root, 'trades')
-    for trade in trades[(page - 1) * size:page * size]:
-        render(box, 'trade', trade, fields_of(params))
-    return root
+    return page('trades_sold_get_response', 'trade', trades, params)
 
 
 def trade_get(params):
@@ -107,6 +113,62 @@ def send(response, *copied):
     return handler
 
 
+def items_onsale_get(params):
+    items = [i for i in STORE.findall('item') if i.get('approve_status') == 'onsale']
+    return page('items_onsale_get_response', 'item', items, params)
+
+
+def items_custom_get(params):
+    root = ET.Element('items_custom_get_response')
+    items = [i for i in STORE.findall('item') if i.get('outer_id') == params['outer_id']]
+    if items:
+        box = ET.SubElement(root, 'items')
+        for item in items:
+            render(box, 'item', item, fields_of(params))
+    return root
+
+
+def item_get(params):
+    root = ET.Element('item_get_response')
+    render(root, 'item', find('item', 'num_iid', params['num_iid']), fields_of(params))
+    return root
+
+
+def changed(response, tag, item, record):
+    """Marks the record, the item or one of its SKUs, modified, and answers it as <tag>."""
+    record.set('modified', time.strftime('%Y-%m-%d %H:%M:%S'))
+    root = ET.Element(response)
+    element = ET.SubElement(root, tag)
+    ET.SubElement(element, 'num_iid').text = item.get('num_iid')
+    for name in ('sku_id', 'num', 'outer_id', 'modified'):
+        if record.get(name) is not None:
+            ET.SubElement(element, name).text = record.get(name)
+    return root
+
+
+def item_quantity_update(params):
+    item = find('item', 'num_iid', params['num_iid'])
+    quantity = int(params['quantity'])
+    if params.get('outer_id'):
+        find('sku', 'outer_id', params['outer_id'], item).set('quantity', str(quantity))
+        quantity = sum(int(sku.get('quantity')) for sku in item.findall('sku'))
+    item.set('num', str(quantity))
+    return changed('item_quantity_update_response', 'item', item, item)
+
+
+def item_update(params):
+    item = find('item', 'num_iid', params['num_iid'])
+    item.set('outer_id', params.get('outer_id', item.get('outer_id')))
+    return changed('item_update_response', 'item', item, item)
+
+
+def item_sku_update(params):
+    item = find('item', 'num_iid', params['num_iid'])
+    sku = find('sku', 'properties', params['properties'], item)
+    sku.set('outer_id', params.get('outer_id', sku.get('outer_id')))
+    return changed('item_sku_update_response', 'sku', item, sku)
+
+
 # Each method with its required arguments and its handler.
 METHODS = {
     'taobao.trades.sold.get': (['fields'], trades_sold_get),
@@ -114,6 +176,12 @@ METHODS = {
     'taobao.logistics.offline.send': (['tid', 'out_sid', 'company_code'],
                                       send('logistics_offline_send_response', 'out_sid', 'company_code')),
     'taobao.logistics.dummy.send': (['tid'], send('logistics_dummy_send_response')),
+    'taobao.items.onsale.get': (['fields'], items_onsale_get),
+    'taobao.items.custom.get': (['fields', 'outer_id'], items_custom_get),
+    'taobao.item.get': (['fields', 'num_iid'], item_get),
+    'taobao.item.quantity.update': (['num_iid', 'quantity'], item_quantity_update),
+    'taobao.item.update': (['num_iid'], item_update),
+    'taobao.item.sku.update': (['num_iid', 'properties'], item_sku_update),
 }
 
 
