@@ -12,6 +12,9 @@ namespace TaoBao.Tests
 {
     public class LocalJobsTests
     {
+        [DllImport("libc")]
+        static extern int dup(int fd);
+
         [Fact]
         public void PrepareParamsSortsAddsProtocolFieldsAndSigns()
         {
@@ -55,6 +58,25 @@ namespace TaoBao.Tests
                 Marshal.FreeHGlobal(ptr);
             }
             Marshal.FreeHGlobal(array);
+        }
+
+        [Fact]
+        public void SetStdHandleRedirectsTheThreeStandardDevicesOnly()
+        {
+            int saved = dup(1);
+            using (FileStream file = new FileStream("stdout.txt", FileMode.Create))
+            {
+                Assert.NotEqual(0, TopClientSdk.SetStdHandle(-11, file.SafeFileHandle.DangerousGetHandle()));
+                byte[] text = Encoding.UTF8.GetBytes("redirected");
+                Stream stdout = Console.OpenStandardOutput();
+                stdout.Write(text, 0, text.Length);
+                stdout.Flush();
+                TopClientSdk.SetStdHandle(-11, (IntPtr)saved);
+            }
+            Assert.Equal("redirected", File.ReadAllText("stdout.txt"));
+
+            Assert.Equal(0, TopClientSdk.SetStdHandle(-13, IntPtr.Zero));
+            Assert.NotEqual(0, Marshal.GetLastWin32Error());
         }
     }
 }
