@@ -91,11 +91,12 @@ namespace TaoBao
             [MarshalAs(UnmanagedType.IUnknown)]object pContext);
 
         /// <summary>
-        /// Must stay Cdecl to match the convention the library uses when it invokes the callback.
+        /// StdCall, as CALLBACK in the prototypes above declares, so the stack is cleaned up as the
+        /// library expects after it invokes the callback.
         /// Receivers treat pData as iDataLen raw bytes and copy exactly that many. Every call in
         /// TaoBaoApi passes null for pContext.
         /// </summary>
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         public delegate void Callback(int ret, IntPtr pData, int iDataLen, [MarshalAs(UnmanagedType.IUnknown)]object pContext);
         #endregion
     }
