@@ -180,14 +180,12 @@ namespace TaoBao
             byte[] buffer = new byte[iDataLen];
             Marshal.Copy(pData, buffer, 0, iDataLen);
             xmlstr = Encoding.UTF8.GetString(buffer);
-            // LoadXml and Save sit outside the try, so unparseable data throws from the callback
-            // instead of setting lb_shipping to false.
-            xml.LoadXml(xmlstr);
-            xml.Save("shipping.db");
             try
             {
-                // Convert.ToBoolean accepts "true" or "false" in any case. A missing node gives a
-                // NullReferenceException, which the catch turns into false.
+                xml.LoadXml(xmlstr);
+                xml.Save("shipping.db");
+                // Convert.ToBoolean accepts "true" or "false" in any case. Unparseable data or a
+                // missing node throws, and the catch turns that into false.
                 lb_shipping = Convert.ToBoolean(xml.SelectSingleNode("logistics_offline_send_response/shipping/is_success").InnerText);
             }
             catch
@@ -240,11 +238,11 @@ namespace TaoBao
             byte[] buffer = new byte[iDataLen];
             Marshal.Copy(pData, buffer, 0, iDataLen);
             xmlstr = Encoding.UTF8.GetString(buffer);
-            xml.LoadXml(xmlstr);
-            // Overwrites the same shipping.db that TopCallbackship writes.
-            xml.Save("shipping.db");
             try
             {
+                xml.LoadXml(xmlstr);
+                // Overwrites the same shipping.db that TopCallbackship writes.
+                xml.Save("shipping.db");
                 lb_shipping = Convert.ToBoolean(xml.SelectSingleNode("logistics_dummy_send_response/shipping/is_success").InnerText);
             }
             catch
@@ -291,18 +289,17 @@ namespace TaoBao
             byte[] buffer = new byte[iDataLen];
             Marshal.Copy(pData, buffer, 0, iDataLen);
             xmlstr = Encoding.UTF8.GetString(buffer);
-            xml.LoadXml(xmlstr);
-            xml.Save("updateqty.db");
             try
             {
+                xml.LoadXml(xmlstr);
+                xml.Save("updateqty.db");
                 // On success this is the modified value from the response.
                 ls_updateqty = xml.SelectSingleNode("item_quantity_update_response/item/modified").InnerText;
             }
             catch
             {
-                // If error_response/sub_msg is also missing, SelectSingleNode returns null and
-                // this line throws from inside the catch.
-                ls_updateqty = xml.SelectSingleNode("error_response/sub_msg").InnerText;
+                // Unparseable data, or a response with neither node, leaves null here.
+                ls_updateqty = xml.SelectSingleNode("error_response/sub_msg")?.InnerText;
             }
         }
 
@@ -368,11 +365,11 @@ namespace TaoBao
             byte[] buffer = new byte[iDataLen];
             Marshal.Copy(pData, buffer, 0, iDataLen);
             xmlstr = Encoding.UTF8.GetString(buffer);
-            xml.LoadXml(xmlstr);
-            xml.Save("getitem.db");
 
             try
             {
+                xml.LoadXml(xmlstr);
+                xml.Save("getitem.db");
                 // When several items match outer_id, only the first item's num_iid is taken. Any
                 // missing node or parse failure gives "error".
                 ls_getitem = xml.SelectSingleNode("items_custom_get_response/items/item/num_iid").InnerText.ToString();
@@ -415,17 +412,18 @@ namespace TaoBao
             byte[] buffer = new byte[iDataLen];
             Marshal.Copy(pData, buffer, 0, iDataLen);
             xmlstr = Encoding.UTF8.GetString(buffer);
-            xml.LoadXml(xmlstr);
-            xml.Save("getitem.db");
             try
             {
+                xml.LoadXml(xmlstr);
+                xml.Save("getitem.db");
                 // The logic is inverted compared with the other callbacks. The presence of
-                // error_response/code yields that code, and its absence yields "ok".
+                // error_response/code yields that code, and its absence yields "ok". Unparseable
+                // data leaves no document and yields "error", as in TopCallbackgetitem.
                 ls_getitem = xml.SelectSingleNode("error_response/code").InnerText.ToString();
             }
             catch
             {
-                ls_getitem = "ok";
+                ls_getitem = xml.DocumentElement == null ? "error" : "ok";
             }
         }
 
@@ -583,19 +581,18 @@ namespace TaoBao
             Marshal.Copy(pData, buffer, 0, iDataLen);
 
             xmlstr = Encoding.UTF8.GetString(buffer);
-            xml.LoadXml(xmlstr);
-
-            xml.Save("updateid.db");
 
             try
             {
-                // On success this returns num_iid; otherwise the catch returns sub_msg. If both
-                // nodes are missing, the catch line throws.
+                xml.LoadXml(xmlstr);
+                xml.Save("updateid.db");
+                // On success this returns num_iid; otherwise the catch returns sub_msg, or null
+                // if that is missing or the data is unparseable.
                 ls_updateid = xml.SelectSingleNode("item_update_response/item/num_iid").InnerText;
             }
             catch
             {
-                ls_updateid = xml.SelectSingleNode("error_response/sub_msg").InnerText; 
+                ls_updateid = xml.SelectSingleNode("error_response/sub_msg")?.InnerText; 
             }
         }
 
@@ -637,18 +634,17 @@ namespace TaoBao
             Marshal.Copy(pData, buffer, 0, iDataLen);
 
             xmlstr = Encoding.UTF8.GetString(buffer);
-            xml.LoadXml(xmlstr);
-
-            xml.Save("updatesku.db");
 
             try
             {
+                xml.LoadXml(xmlstr);
+                xml.Save("updatesku.db");
                 // Same pattern as TopCallbackupdateid, but reads from the sku node.
                 ls_updatesku = xml.SelectSingleNode("item_sku_update_response/sku/num_iid").InnerText;
             }
             catch
             {
-                ls_updatesku = xml.SelectSingleNode("error_response/sub_msg").InnerText;
+                ls_updatesku = xml.SelectSingleNode("error_response/sub_msg")?.InnerText;
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -18,6 +19,9 @@ namespace TaoBao.Tests
             Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d$", api.updateqty(UserId, Token, "2002", 7, "c1"));
             Assert.Equal("7", Product("2002", "num"));
             Assert.Equal("no item with num_iid 9999", api.updateqty(UserId, Token, "9999", 7, "c1"));
+            Assert.Null(api.updateqty(UserId, "nosuchtoken", "2002", 7, "c1"));
+            Environment.SetEnvironmentVariable("TOP_GATEWAY", "http://127.0.0.1:1");
+            Assert.Null(api.updateqty(UserId, Token, "2002", 7, "c1"));
         }
 
         [Fact]
@@ -34,6 +38,8 @@ namespace TaoBao.Tests
         {
             Assert.Equal("2001", api.getitem(UserId, Token, "TS", "c1"));
             Assert.Equal("error", api.getitem(UserId, Token, "NONE", "c1"));
+            Environment.SetEnvironmentVariable("TOP_GATEWAY", "http://127.0.0.1:1");
+            Assert.Equal("error", api.getitem(UserId, Token, "TS", "c1"));
         }
 
         [Fact]
@@ -41,6 +47,8 @@ namespace TaoBao.Tests
         {
             Assert.Equal("ok", api.getitemfirst(UserId, Token, "TS", "c1"));
             Assert.Equal("40", api.getitemfirst(UserId, Token, "", "c1"));
+            Environment.SetEnvironmentVariable("TOP_GATEWAY", "http://127.0.0.1:1");
+            Assert.Equal("error", api.getitemfirst(UserId, Token, "TS", "c1"));
         }
 
         [Fact]
@@ -68,6 +76,9 @@ namespace TaoBao.Tests
             Assert.Equal("2002", api.updateid(UserId, Token, "2002", "BAG2", "c1"));
             Assert.Equal("2002", api.getitem(UserId, Token, "BAG2", "c1"));
             Assert.Equal("no item with num_iid 9999", api.updateid(UserId, Token, "9999", "BAG2", "c1"));
+            Assert.Null(api.updateid(UserId, "nosuchtoken", "2002", "BAG2", "c1"));
+            Environment.SetEnvironmentVariable("TOP_GATEWAY", "http://127.0.0.1:1");
+            Assert.Null(api.updateid(UserId, Token, "2002", "BAG2", "c1"));
         }
 
         [Fact]
@@ -76,6 +87,9 @@ namespace TaoBao.Tests
             Assert.Equal("2001", api.updatesku(UserId, Token, "2001", "20509:28315", "TS-XL", "c1"));
             Assert.Equal("TS-XL", Product("2001", "skus/sku[properties='20509:28315']/outer_id"));
             Assert.Equal("no sku with properties 1:1", api.updatesku(UserId, Token, "2001", "1:1", "TS-XL", "c1"));
+            Assert.Null(api.updatesku(UserId, "nosuchtoken", "2001", "20509:28315", "TS-XL", "c1"));
+            Environment.SetEnvironmentVariable("TOP_GATEWAY", "http://127.0.0.1:1");
+            Assert.Null(api.updatesku(UserId, Token, "2001", "20509:28315", "TS-XL", "c1"));
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -61,6 +62,9 @@ namespace TaoBao.Tests
             Assert.True(api.Shipping(UserId, Token, "OTHER", "无需物流", "1001", "c1"));
             Assert.Equal("WAIT_BUYER_CONFIRM_GOODS", Text(api.getorderinfo(UserId, "1001", Token, "c1"), "//status"));
             Assert.False(api.Shipping(UserId, Token, "OTHER", "无需物流", "1001", "c1"));
+            Assert.True(api.Shipping(UserId, Token, "OTHER", "无需物流", "1002", "c1"));
+            Environment.SetEnvironmentVariable("TOP_GATEWAY", "http://127.0.0.1:1");
+            Assert.False(api.Shipping(UserId, Token, "OTHER", "无需物流", "1002", "c1"));
         }
 
         [Fact]
@@ -69,6 +73,9 @@ namespace TaoBao.Tests
             Assert.True(api.NoShipping(UserId, Token, "1002", "c1"));
             Assert.Equal("WAIT_BUYER_CONFIRM_GOODS", Text(api.getorderinfo(UserId, "1002", Token, "c1"), "//status"));
             Assert.False(api.NoShipping(UserId, Token, "1003", "c1"));
+            Assert.True(api.NoShipping(UserId, Token, "1001", "c1"));
+            Environment.SetEnvironmentVariable("TOP_GATEWAY", "http://127.0.0.1:1");
+            Assert.False(api.NoShipping(UserId, Token, "1001", "c1"));
         }
     }
 }
