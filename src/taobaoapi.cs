@@ -71,15 +71,12 @@ namespace TaoBao
         public string getorder(string userid, string access_token, string code)
         {
             string mix_secret = MD5Encrypt(appsecret);
-            string appKey = appkey;
-            string appSercert = appsecret;
-            string ac = access_token;
 
             string[] p = { "method", "fields", "status", "page_size","page_no" };
             // Fetches one page of 100 orders waiting to be shipped. With page_no fixed at 1, order
             // 101 onward is not returned.
             string[] pv = { "taobao.trades.sold.get", "buyer_nick,title,type,created,seller_flag,sid,tid,status,payment,discount_fee,post_fee,total_fee,pay_time,num_iid,num,price,receiver_name,receiver_state,receiver_city,receiver_district,receiver_address,receiver_mobile,receiver_phone,orders.title,orders.price,orders.num,orders.iid,orders.num_iid,orders.sku_id,orders.status,orders.oid,orders.total_fee,orders.payment,orders.discount_fee,orders.outer_iid,orders.outer_sku_id", "WAIT_SELLER_SEND_GOODS", "100","1" }; 
-            IDictionary<string, string> dict = PrepareParams(appKey, appSercert, ac, p, pv);
+            IDictionary<string, string> dict = PrepareParams(appkey, appsecret, access_token, p, pv);
             string[] ps = new string[dict.Count];  //parms names
             string[] pvs = new string[dict.Count];  //parms values
             dict.Keys.CopyTo(ps, 0);
@@ -98,13 +95,10 @@ namespace TaoBao
         public string getorderinfo(string userid, string tid, string access_token,string code)
         {
             string mix_secret = MD5Encrypt(appsecret);
-            string appKey = appkey;
-            string appSercert = appsecret;
-            string ac = access_token;
 
             string[] p = { "method", "fields", "tid" };
             string[] pv = { "taobao.trade.get", "seller_memo,buyer_message, status" ,tid}; 
-            IDictionary<string, string> dict = PrepareParams(appKey, appSercert, ac, p, pv);
+            IDictionary<string, string> dict = PrepareParams(appkey, appsecret, access_token, p, pv);
             string[] ps = new string[dict.Count];  //parms names
             string[] pvs = new string[dict.Count];  //parms values
             dict.Keys.CopyTo(ps, 0);
@@ -148,13 +142,10 @@ namespace TaoBao
         public bool Shipping(string userid, string access_token, string CompanyCode, string OutSid, string tid,string code)
         {
             string mix_secret = MD5Encrypt(appsecret);
-            string appKey = appkey;
-            string appSercert = appsecret;
-            string ac = access_token;
 
             string[] p = { "method", "company_code", "out_sid", "tid" };
             string[] pv = { "taobao.logistics.offline.send", CompanyCode, OutSid, tid };
-            IDictionary<string, string> dict = PrepareParams(appKey, appSercert, ac, p, pv);
+            IDictionary<string, string> dict = PrepareParams(appkey, appsecret, access_token, p, pv);
             string[] ps = new string[dict.Count];  //parms names
             string[] pvs = new string[dict.Count];  //parms values
             dict.Keys.CopyTo(ps, 0);
@@ -206,13 +197,10 @@ namespace TaoBao
         public bool NoShipping(string userid, string access_token, string tid, string code)
         {
             string mix_secret = MD5Encrypt(appsecret);
-            string appKey = appkey;
-            string appSercert = appsecret;
-            string ac = access_token;
 
             string[] p = { "method", "tid" };
             string[] pv = { "taobao.logistics.dummy.send", tid};
-            IDictionary<string, string> dict = PrepareParams(appKey, appSercert, ac, p, pv);
+            IDictionary<string, string> dict = PrepareParams(appkey, appsecret, access_token, p, pv);
             string[] ps = new string[dict.Count];  //parms names
             string[] pvs = new string[dict.Count];  //parms values
             dict.Keys.CopyTo(ps, 0);
@@ -264,15 +252,12 @@ namespace TaoBao
         public string updateqty(string userid, string access_token, string num_iid, double quantity, string code)
         {
             string mix_secret = MD5Encrypt(appsecret);
-            string appKey = appkey;
-            string appSercert = appsecret;
-            string ac = access_token;
 
             string[] p = { "method", "num_iid", "quantity" };
             // Uses current-culture formatting. 12.0 becomes "12", while a fractional value keeps
             // its decimals with the culture's decimal mark.
             string[] pv = { "taobao.item.quantity.update", num_iid, quantity.ToString() };
-            IDictionary<string, string> dict = PrepareParams(appKey, appSercert, ac, p, pv);
+            IDictionary<string, string> dict = PrepareParams(appkey, appsecret, access_token, p, pv);
             string[] ps = new string[dict.Count];  //parms names
             string[] pvs = new string[dict.Count];  //parms values
             dict.Keys.CopyTo(ps, 0);
@@ -315,13 +300,10 @@ namespace TaoBao
         public string updateqtysku(string userid, string access_token, string num_iid, string outer_id , double quantity, string code)
         {
             string mix_secret = MD5Encrypt(appsecret);
-            string appKey = appkey;
-            string appSercert = appsecret;
-            string ac = access_token;
 
             string[] p = { "method", "num_iid", "outer_id", "quantity" };
             string[] pv = { "taobao.item.quantity.update", num_iid, outer_id, quantity.ToString() };
-            IDictionary<string, string> dict = PrepareParams(appKey, appSercert, ac, p, pv);
+            IDictionary<string, string> dict = PrepareParams(appkey, appsecret, access_token, p, pv);
             string[] ps = new string[dict.Count];  //parms names
             string[] pvs = new string[dict.Count];  //parms values
             dict.Keys.CopyTo(ps, 0);
@@ -341,13 +323,10 @@ namespace TaoBao
         public string getitem(string userid, string access_token,string outer_id, string code)
         {
             string mix_secret = MD5Encrypt(appsecret);
-            string appKey = appkey;
-            string appSercert = appsecret;
-            string ac = access_token;
 
             string[] p = { "method", "fields", "outer_id" };
             string[] pv = { "taobao.items.custom.get", "num_iid" , outer_id }; 
-            IDictionary<string, string> dict = PrepareParams(appKey, appSercert, ac, p, pv);
+            IDictionary<string, string> dict = PrepareParams(appkey, appsecret, access_token, p, pv);
             string[] ps = new string[dict.Count];  //parms names
             string[] pvs = new string[dict.Count];  //parms values
             dict.Keys.CopyTo(ps, 0);
@@ -388,13 +367,10 @@ namespace TaoBao
         public string getitemfirst(string userid, string access_token, string outer_id, string code)
         {
             string mix_secret = MD5Encrypt(appsecret);
-            string appKey = appkey;
-            string appSercert = appsecret;
-            string ac = access_token;
 
             string[] p = { "method", "fields", "outer_id" };
             string[] pv = { "taobao.items.custom.get", "num_iid,sku,item_img", outer_id }; 
-            IDictionary<string, string> dict = PrepareParams(appKey, appSercert, ac, p, pv);
+            IDictionary<string, string> dict = PrepareParams(appkey, appsecret, access_token, p, pv);
             string[] ps = new string[dict.Count];  //parms names
             string[] pvs = new string[dict.Count];  //parms values
             dict.Keys.CopyTo(ps, 0);
@@ -458,15 +434,12 @@ namespace TaoBao
         public string getonsale(string userid, string access_token, string code,int page_no)
         {
             string mix_secret = MD5Encrypt(appsecret);
-            string appKey = appkey;
-            string appSercert = appsecret;
-            string ac = access_token;
 
             string[] p = { "method", "fields", "page_no", "page_size" };
             // Pages hold 100 items and page_no comes from the caller. Items 201 to 300 are page_no
             // 3.
             string[] pv = { "taobao.items.onsale.get", "num_iid,title,pic_url,num,price,has_discount,outer_id",page_no.ToString(), "100" };
-            IDictionary<string, string> dict = PrepareParams(appKey, appSercert, ac, p, pv);
+            IDictionary<string, string> dict = PrepareParams(appkey, appsecret, access_token, p, pv);
             string[] ps = new string[dict.Count];  //parms names
             string[] pvs = new string[dict.Count];  //parms values
             dict.Keys.CopyTo(ps, 0);
@@ -508,13 +481,10 @@ namespace TaoBao
         public string getproduct(string userid, string access_token, string code, string num_iid)
         {
             string mix_secret = MD5Encrypt(appsecret);
-            string appKey = appkey;
-            string appSercert = appsecret;
-            string ac = access_token;
 
             string[] p = { "method", "fields", "num_iid"};
             string[] pv = { "taobao.item.get", "num_iid,title,type,num,price,property_alias,sku,outer_id", num_iid }; 
-            IDictionary<string, string> dict = PrepareParams(appKey, appSercert, ac, p, pv);
+            IDictionary<string, string> dict = PrepareParams(appkey, appsecret, access_token, p, pv);
             string[] ps = new string[dict.Count];  //parms names
             string[] pvs = new string[dict.Count];  //parms values
             dict.Keys.CopyTo(ps, 0);
@@ -557,13 +527,10 @@ namespace TaoBao
         public string updateid(string userid, string access_token, string num_iid, string outer_id,string code)
         {
             string mix_secret = MD5Encrypt(appsecret);
-            string appKey = appkey;
-            string appSercert = appsecret;
-            string ac = access_token;
 
             string[] p = { "method", "num_iid", "outer_id" };
             string[] pv = { "taobao.item.update", num_iid, outer_id};
-            IDictionary<string, string> dict = PrepareParams(appKey, appSercert, ac, p, pv);
+            IDictionary<string, string> dict = PrepareParams(appkey, appsecret, access_token, p, pv);
             string[] ps = new string[dict.Count];  //parms names
             string[] pvs = new string[dict.Count];  //parms values
             dict.Keys.CopyTo(ps, 0);
@@ -609,13 +576,10 @@ namespace TaoBao
         public string updatesku(string userid, string access_token, string num_iid, string properties, string outer_id,string code)
         {
             string mix_secret = MD5Encrypt(appsecret);
-            string appKey = appkey;
-            string appSercert = appsecret;
-            string ac = access_token;
 
             string[] p = { "method", "num_iid", "properties", "outer_id"};
             string[] pv = { "taobao.item.sku.update", num_iid, properties, outer_id };
-            IDictionary<string, string> dict = PrepareParams(appKey, appSercert, ac, p, pv);
+            IDictionary<string, string> dict = PrepareParams(appkey, appsecret, access_token, p, pv);
             string[] ps = new string[dict.Count];  //parms names
             string[] pvs = new string[dict.Count];  //parms values
             dict.Keys.CopyTo(ps, 0);
