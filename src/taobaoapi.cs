@@ -351,7 +351,7 @@ namespace TaoBao
                 xml.Save("getitem.db");
                 // When several items match outer_id, only the first item's num_iid is taken. Any
                 // missing node or parse failure gives "error".
-                ls_getitem = xml.SelectSingleNode("items_custom_get_response/items/item/num_iid").InnerText.ToString();
+                ls_getitem = xml.SelectSingleNode("items_custom_get_response/items/item/num_iid").InnerText;
             }
             catch
             {
@@ -395,7 +395,7 @@ namespace TaoBao
                 // The logic is inverted compared with the other callbacks. The presence of
                 // error_response/code yields that code, and its absence yields "ok". Unparseable
                 // data leaves no document and yields "error", as in TopCallbackgetitem.
-                ls_getitem = xml.SelectSingleNode("error_response/code").InnerText.ToString();
+                ls_getitem = xml.SelectSingleNode("error_response/code").InnerText;
             }
             catch
             {
